@@ -398,7 +398,7 @@ namespace Aldetix.CodeLibrary.Utils.Logger
                     // propagate at once.
                     if (reIgnore.IsMatch(i.Message) && tcnt < 5)
                     {
-                        Global.SafeSleep(sleeper.Next(127));
+                        Threading.Global.SafeSleep(sleeper.Next(127));
                         tcnt++;
                         continue;
                     }

@@ -157,7 +157,7 @@ namespace Aldetix.CodeLibrary.Utils.Threading
                 {
                     if (_mts.Logger != null)
                     {
-                        _mts.Logger.CurrentThreadContext.CurrentFrame = Global.GetCallingStackFrame();
+                        _mts.Logger.CurrentThreadContext.CurrentFrame = Utils.Global.GetCallingStackFrame();
                         _mts.Logger.Log(StandardLoggerLevel.ERROR_HIGH, "Problem occurred when thread ",
                                         thread, " completed: ", ex);
                     }
@@ -175,7 +175,7 @@ namespace Aldetix.CodeLibrary.Utils.Threading
                 {
                     if (_mts.Logger != null)
                     {
-                        _mts.Logger.CurrentThreadContext.CurrentFrame = Global.GetCallingStackFrame();
+                        _mts.Logger.CurrentThreadContext.CurrentFrame = Utils.Global.GetCallingStackFrame();
                         _mts.Logger.Log(StandardLoggerLevel.INFO_TRACE, "Auto-starting thread ", _managedThread, "; ",
                                         _mts.NumThreads, " thread(s) are currently registered");
                     }
@@ -192,7 +192,7 @@ namespace Aldetix.CodeLibrary.Utils.Threading
                     this.CompleteHandler(this, _managedThread);
                     if (_mts.Logger != null)
                     {
-                        _mts.Logger.CurrentThreadContext.CurrentFrame = Global.GetCallingStackFrame();
+                        _mts.Logger.CurrentThreadContext.CurrentFrame = Utils.Global.GetCallingStackFrame();
                         _mts.Logger.Log(StandardLoggerLevel.ERROR_HIGH, "Problem occurred when autoStarting thread ",
                                         _managedThread, ": ", ex);
                     }
@@ -409,7 +409,7 @@ namespace Aldetix.CodeLibrary.Utils.Threading
                     }
                     if (_logger != null)
                     {
-                        _logger.CurrentThreadContext.CurrentFrame = Global.GetCallingStackFrame();
+                        _logger.CurrentThreadContext.CurrentFrame = Utils.Global.GetCallingStackFrame();
                         _logger.Log(StandardLoggerLevel.ERROR_HIGH, "Problem occurred when stopping thread ",
                                     managedThread, ": ", e);
                     }
@@ -423,7 +423,7 @@ namespace Aldetix.CodeLibrary.Utils.Threading
             {
                 if (_logger != null)
                 {
-                    _logger.CurrentThreadContext.CurrentFrame = Global.GetCallingStackFrame();
+                    _logger.CurrentThreadContext.CurrentFrame = Utils.Global.GetCallingStackFrame();
                     _logger.Log(StandardLoggerLevel.TRACE_LOW, "Waiting for ", mts.NumThreads, " thread(s) to complete");
                 }
                 Global.SafeSleep(10);
