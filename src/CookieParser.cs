@@ -104,7 +104,7 @@ namespace Aldetix.CodeLibrary.Utils
         /// </summary>
         public static readonly string s_patternCookie =
             // syntax: word1=(quote|nonquote) [attrs:ending with ;]*
-            "^((" +
+            "^(" +
                 "([a-z\\$][a-z0-9\\-_.\\*]*)" +        // word1 - lowercase ident (alphanum plus *-_.) '$' 'name' name1 'a-b-c-d'
                 "(=" +
                     "((\"([^\"]*)\")|([^;,\\s]*))" +       // delimited attr till terminator (quote or nonquote chars)
@@ -553,6 +553,8 @@ namespace Aldetix.CodeLibrary.Utils
                     log.warn("Failed adding first cookie to jar: ", cookie, ": ", ex.Message);
                     cookieJar.Add(uri, cookie);
                 }
+
+                expired = IsExpired(cookie, logger);
             }
         }
 
