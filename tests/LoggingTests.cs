@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using Aldetix.CodeLibrary.Utils.ConfigReaders;
@@ -11,6 +12,19 @@ namespace Aldetix.CodeLibrary.Utils.Tests
 {
     public class LoggingTests
     {
+        /// <summary>Lines the (process-wide) memory sink took after line number 'before'.</summary>
+        internal static string[] LinesSince(MemoryLoggerSink sink, int before)
+        {
+            return sink.RetrieveLogLines(before + 1, sink.CurLine + 1).Values.ToArray();
+        }
+
+        internal static StandardLogger MemoryLogger(string prefix, out MemoryLoggerSink sink)
+        {
+            StandardLogger logger = StandardLogger.MakeStandardLogger(prefix, new AspNetStdReaderProvider());
+            sink = (MemoryLoggerSink)logger.Sinks.Single();
+            return logger;
+        }
+
         [Fact]
         public void MakeStandardLogger_RegistersConfiguredSinks_AndEachReceivesTheLine()
         {
@@ -41,6 +55,22 @@ namespace Aldetix.CodeLibrary.Utils.Tests
         public void MakeStandardLogger_SinkWithEmptyArgs_Throws()
         {
             Assert.Throws<LoggerException>(() => StandardLogger.MakeStandardLogger("EmptyArgs", new AspNetStdReaderProvider()));
+        }
+
+        [Fact]
+        public void StandardLogger_StartUpLine_WrittenAtInfoLowOnly()
+        {
+            MemoryLoggerSink sink = new MemoryLoggerSink(null, null, null, null);
+            int before = sink.CurLine;
+
+            MemoryLogger("Levels", out sink);
+            string line = LinesSince(sink, before).Single();
+            Assert.Contains(" I L ", line);
+            Assert.EndsWith(Environment.NewLine + "Initialized logger based on config context of: Not implemented", line);
+
+            before = sink.CurLine;
+            MemoryLogger("Quiet", out sink);
+            Assert.Empty(LinesSince(sink, before));
         }
     }
 }

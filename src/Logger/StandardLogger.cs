@@ -351,7 +351,7 @@ namespace Aldetix.CodeLibrary.Utils.Logger
                 // Logged only after every configured sink is registered, so it reaches all of
                 // them.
                 Log(
-                    StandardLoggerLevel.INFO, StandardLoggerLevel.VOLUME_LEVEL.LOW, 
+                    StandardLoggerLevel.ERROR_LEVEL.INFO, StandardLoggerLevel.VOLUME_LEVEL.LOW, 
                     "Initialized logger based on config context of: ", 
                     br.ConfigInitContext); 
             }

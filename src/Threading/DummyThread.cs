@@ -26,7 +26,7 @@ namespace Aldetix.CodeLibrary.Utils.Threading
             _threadLoopCount++;
             // Logs at INFO_TRACE, so a line appears only when some registered sink accepts that
             // level; otherwise each cycle just counts.
-            log(StandardLoggerLevel.INFO_TRACE, "Fired loop {0}", _threadLoopCount);
+            log(StandardLoggerLevel.INFO_TRACE, "Fired loop ", _threadLoopCount);
         }
     }
 }
