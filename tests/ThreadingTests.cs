@@ -10,6 +10,16 @@ namespace Aldetix.CodeLibrary.Utils.Tests
 {
     public class ThreadingTests
     {
+        /// <summary>A caller's thread whose start-up takes a while.</summary>
+        private class SlowStartThread : BaseThread
+        {
+            public SlowStartThread() : base("Slow start", null) { ThreadLoopSleep = 50; }
+
+            protected override void threadInit(object parameter) { Thread.Sleep(200); }
+
+            protected override void threadRunOneLoop() { }
+        }
+
         private static void WaitFor(Func<bool> condition)
         {
             Stopwatch watch = Stopwatch.StartNew();
@@ -33,6 +43,19 @@ namespace Aldetix.CodeLibrary.Utils.Tests
             thread.Stop(1000);
 
             Assert.Equal(Threading.Global.THREAD_STATE.STOPPED, thread.State);
+        }
+    
+        [Fact]
+        public void Start_ReturnsOnceStarted_AndAnImmediateStopEndsTheThread()
+        {
+            SlowStartThread thread = new SlowStartThread();
+
+            thread.Start(null);
+            Assert.Equal(Threading.Global.THREAD_STATE.STARTED, thread.State);
+            thread.Stop(1000);
+
+            Assert.Equal(Threading.Global.THREAD_STATE.STOPPED, thread.State);
+            Assert.Null(thread.LastException);
         }
     }
 }

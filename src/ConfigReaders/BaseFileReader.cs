@@ -629,7 +629,7 @@ namespace Aldetix.CodeLibrary.Utils.ConfigReaders
                             if ( ! readFile)
                             {
                                 foreach (String key in ccf.AppValues.Keys)
-                                    _appValues.Add(key, ccf.AppValues[key]);
+                                    _appValues[key] = ccf.AppValues[key];
 
                                 return;
                             }

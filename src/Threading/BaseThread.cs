@@ -299,9 +299,9 @@ namespace Aldetix.CodeLibrary.Utils.Threading
                                              _argsCopy.MaxStackSize);
 
             currentTask = "start_thread";
-            // The state is not set to STARTING here. The wait loop below exits only while State
-            // equals STARTING, so it passes as soon as the worker leaves that state or never sets
-            // it.
+            // Set before the worker runs, so the wait below lasts until the worker leaves
+            // STARTING (STARTED once init is done, or STOPPED if it failed).
+            State = Global.THREAD_STATE.STARTING;
             _thread.Start(_argsCopy.Parameter);
 
             // now wait for thread to initialize (up to a certain limit)
