@@ -151,7 +151,7 @@ namespace Aldetix.CodeLibrary.Utils.Tests
 
             XmlDocument doc = Doc("<r><n>12</n><n>x</n><n></n><c><n>3</n></c></r>");
             Assert.Equal(3, XmlHelpers.GetElementsByTagNameNonRecursive(doc.DocumentElement, "n").Count);
-            Assert.Equal(0, XmlHelpers.GetElementsByTagNameNonRecursive(doc.DocumentElement, "N").Count);
+            Assert.Empty(XmlHelpers.GetElementsByTagNameNonRecursive(doc.DocumentElement, "N"));
             Assert.Equal(12, XmlHelpers.SafeInt(XmlHelpers.SafeNode(doc, "/r/n")));
             Assert.Equal(7, XmlHelpers.SafeInt(XmlHelpers.SafeNode(doc, "/r/n", 1), 7));
             Assert.Equal(7, XmlHelpers.SafeInt(XmlHelpers.SafeNode(doc, "/r/n", 2), 7));
