@@ -69,7 +69,7 @@ namespace Aldetix.CodeLibrary.Utils.Tests
 
             logger.LogWarning_Medium("job one line");
 
-            Assert.Contains("job one line", memory.RetrieveLogLines(before + 1, before + 2).Values.Single());
+            Assert.Contains("job one line", LinesSince(memory, before).Single());
             Assert.Contains("job one line", File.ReadAllText(file.FileName));
             Assert.Contains("job one line", own.Lines.Single());
         }
