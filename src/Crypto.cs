@@ -74,31 +74,33 @@ namespace Aldetix.CodeLibrary.Utils
 
         public void Encrypt(string fileIn, string fileOut, string Password)
         {
-            FileStream fsIn = new FileStream(fileIn, FileMode.Open, FileAccess.Read);
-            FileStream fsOut = new FileStream(fileOut, FileMode.Create, FileAccess.Write);
-            Rfc2898DeriveBytes secureKey =
-                new Rfc2898DeriveBytes(Password, PdbData);
-            SymmetricAlgorithm alg = Algorithm;
-            alg.Key = secureKey.GetBytes(Algorithm.KeySize / 8);
-            alg.IV = secureKey.GetBytes(Algorithm.BlockSize / 8);
-
-            CryptoStream cs =
-                new CryptoStream(fsOut, alg.CreateEncryptor(),
-                    CryptoStreamMode.Write);
-
-            int fsInLength = 1024 * 4;
-            byte[] buffer = new byte[fsInLength];
-            int count = 0;
-
-            do
+            using (FileStream fsIn = new FileStream(fileIn, FileMode.Open, FileAccess.Read))
+            using (FileStream fsOut = new FileStream(fileOut, FileMode.Create, FileAccess.Write))
             {
-                count = fsIn.Read(buffer, 0, fsInLength);
-                cs.Write(buffer, 0, count);
-            }
-            while (count != 0);
+                Rfc2898DeriveBytes secureKey =
+                    new Rfc2898DeriveBytes(Password, PdbData);
+                SymmetricAlgorithm alg = Algorithm;
+                alg.Key = secureKey.GetBytes(Algorithm.KeySize / 8);
+                alg.IV = secureKey.GetBytes(Algorithm.BlockSize / 8);
 
-            cs.Close();
-            fsIn.Close();
+                CryptoStream cs =
+                    new CryptoStream(fsOut, alg.CreateEncryptor(),
+                        CryptoStreamMode.Write);
+
+                int fsInLength = 1024 * 4;
+                byte[] buffer = new byte[fsInLength];
+                int count = 0;
+
+                do
+                {
+                    count = fsIn.Read(buffer, 0, fsInLength);
+                    cs.Write(buffer, 0, count);
+                }
+                while (count != 0);
+
+                cs.Close();
+                fsIn.Close();
+            }
 
             return;
         }
@@ -148,29 +150,31 @@ namespace Aldetix.CodeLibrary.Utils
 
         public void Decrypt(string fileIn, string fileOut, string Password)
         {
-            FileStream fsIn = new FileStream(fileIn, FileMode.Open, FileAccess.Read);
-            FileStream fsOut = new FileStream(fileOut, FileMode.Create, FileAccess.Write);
-            Rfc2898DeriveBytes secureKey =
-                new Rfc2898DeriveBytes(Password, PdbData);
-            SymmetricAlgorithm alg = Algorithm;
-            alg.Key = secureKey.GetBytes(Algorithm.KeySize / 8);
-            alg.IV = secureKey.GetBytes(Algorithm.BlockSize / 8);
-
-            CryptoStream cs = new CryptoStream(fsOut, alg.CreateDecryptor(), CryptoStreamMode.Write);
-
-            int fsInLength = 1024 * 4;
-            byte[] buffer = new byte[fsInLength];
-            int count = 0;
-
-            do
+            using (FileStream fsIn = new FileStream(fileIn, FileMode.Open, FileAccess.Read))
+            using (FileStream fsOut = new FileStream(fileOut, FileMode.Create, FileAccess.Write))
             {
-                count = fsIn.Read(buffer, 0, fsInLength);
-                cs.Write(buffer, 0, count);
-            }
-            while (count != 0);
+                Rfc2898DeriveBytes secureKey =
+                    new Rfc2898DeriveBytes(Password, PdbData);
+                SymmetricAlgorithm alg = Algorithm;
+                alg.Key = secureKey.GetBytes(Algorithm.KeySize / 8);
+                alg.IV = secureKey.GetBytes(Algorithm.BlockSize / 8);
 
-            cs.Close();
-            fsIn.Close();
+                CryptoStream cs = new CryptoStream(fsOut, alg.CreateDecryptor(), CryptoStreamMode.Write);
+
+                int fsInLength = 1024 * 4;
+                byte[] buffer = new byte[fsInLength];
+                int count = 0;
+
+                do
+                {
+                    count = fsIn.Read(buffer, 0, fsInLength);
+                    cs.Write(buffer, 0, count);
+                }
+                while (count != 0);
+
+                cs.Close();
+                fsIn.Close();
+            }
 
             return;
         }

@@ -8,7 +8,7 @@ namespace Aldetix.CodeLibrary.Utils
         Interactive = 2,
 
         /// <summary> This logon type is intended for high performance servers to authenticate plaintext passwords. The LogonUser function does not cache credentials for this logon type. </summary>
-        NetworkClearText = 0,
+        NetworkClearText = 8,
 
         /// <summary> This logon type is intended for batch servers, where processes may be executing on behalf of a user without their direct intervention. This type is also for higher performance servers that process many plaintext authentication attempts at a time, such as mail or Web servers. The LogonUser function does not cache credentials for this logon type. </summary>
         Batch = 4,

@@ -36,11 +36,11 @@ namespace Aldetix.CodeLibrary.Utils
         /// <summary>Create a folder in a given path if it does not exist, returning the filled out <see cref="System.IO.DirectoryInfo"/> if creating a folder</summary>
         /// <param name="parentPath">Path to folder into which new folder will be created</param>
         /// <param name="folderName">Name of folder to be created</param>
-        /// <returns>null if folder already exists or could not be created, filled out <see cref="System.IO.DirectoryInfo"/> of the created folder otherwise</returns>
+        /// <returns>null if folder already exists, filled out <see cref="System.IO.DirectoryInfo"/> of the created folder otherwise</returns>
         private static DirectoryInfo createUnique(string parentPath, string folderName)
         {
-            // permErr is true only while an Assert runs, so only permission failures are rethrown;
-            // other failures give null.
+            // permErr is true only while an Assert runs, so only permission failures are wrapped;
+            // other failures are rethrown as they are.
             bool permErr = false;
             try
             {
@@ -72,10 +72,8 @@ namespace Aldetix.CodeLibrary.Utils
                 {
                     throw new System.Exception("Permission failure--cannot create folder: " + ex.Message);
                 }
+                throw;
             }
-            // A failure that is not a permission failure gives null, so CreateTempDir moves on to
-            // the next name.
-            return null;
         }
 
         /// <summary>Create a folder name with no prefix within a given base folder</summary>
@@ -96,13 +94,13 @@ namespace Aldetix.CodeLibrary.Utils
         {            
             // Verify access
             System.Security.Permissions.FileIOPermission perms = new System.Security.Permissions.FileIOPermission(System.Security.Permissions.FileIOPermissionAccess.Read | System.Security.Permissions.FileIOPermissionAccess.Write | System.Security.Permissions.FileIOPermissionAccess.PathDiscovery, basePath);
-            // Asserts access on the base folder before any child folder is tried.
-            perms.Assert();
+            // Demands access on the base folder of every caller before any child folder is tried.
+            perms.Demand();
 
             // Verify Path
             DirectoryInfo di = new DirectoryInfo(basePath);
-            // A constructor never returns null, so this never throws; a missing base folder makes
-            // each createUnique attempt fail instead.
+            // A constructor never returns null, so this never throws; createUnique throws for a
+            // base folder that cannot hold a new folder.
             if (di == null)
             {
                 throw new System.Exception( string.Format("Directory basePath {0} does not exist", basePath) );

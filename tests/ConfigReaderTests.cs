@@ -150,6 +150,10 @@ namespace Aldetix.CodeLibrary.Utils.Tests
                 SPWebPartReader reader = new SPWebPartReader(library);
                 Assert.Equal("registry", reader.AppSetting("V"));
                 Assert.Contains("Found ConfigDataDir in '" + registered + "'", reader.ConfigInitContext);
+                Assert.Equal("Aldetix.CodeLibrary.Utils", new SPWebPartReader(library).AssemblyName);
+                string again = WriteConfig(Path.Combine(searched, "Aldetix.CodeLibrary.Utils.config"), "<add key=\"V\" value=\"search path\" />");
+                Assert.Equal("search path", new SPWebPartReader(library, searched).AppSetting("V"));
+                File.Delete(again);
                 File.Delete(file);
 
                 WriteConfig(Path.Combine(www, "Aldetix.CodeLibrary.Utils.config"), "<add key=\"V\" value=\"www 8080\" />");

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using System.Xml;
 using Aldetix.CodeLibrary.Utils.Xml;
 using Xunit;
@@ -102,6 +103,10 @@ namespace Aldetix.CodeLibrary.Utils.Tests
             Assert.Equal(Path.Combine(root, "run00000000"), first.FullName);
             Assert.Equal(Path.Combine(root, "run00000001"), second.FullName);
             Assert.True(second.Exists);
+            string file = Path.Combine(root, "a-file");
+            File.WriteAllText(file, "");
+            Task<DirectoryInfo> underAFile = Task.Run(() => Paths.CreateTempDir(file, "run"));
+            Assert.IsAssignableFrom<IOException>(Assert.Throws<AggregateException>(() => underAFile.Wait(5000)).InnerException);
 
             Assert.Equal("/a/1/x", Paths.AppendPaths("/a", 1, null, "x"));
             Assert.Equal("http://h/p?k=v", Paths.AppendQueryParm("http://h/p", "k", "v"));

@@ -107,6 +107,14 @@ namespace Aldetix.CodeLibrary.Utils.Tests
 
             Assert.NotEqual("top secret", decrypted);
             Assert.Equal("", crypto.Decrypt("", "pw"));
+
+            // A file that fails to decrypt leaves neither file open.
+            string dir = ConfigReaderTests.TempDir();
+            string plain = Path.Combine(dir, "plain.txt"), sealedFile = Path.Combine(dir, "sealed.bin");
+            File.WriteAllText(plain, "top secret");
+            crypto.Encrypt(plain, sealedFile, "pw");
+            Assert.ThrowsAny<CryptographicException>(() => crypto.Decrypt(sealedFile, Path.Combine(dir, "opened.txt"), "not the password"));
+            File.Open(sealedFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]

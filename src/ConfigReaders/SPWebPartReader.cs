@@ -108,11 +108,17 @@ namespace Aldetix.CodeLibrary.Utils.ConfigReaders
             string assemblyFullName = assembly.FullName; //we need the strong-name.
             CachedAssembly cache = null;
 
+            //1. Determine the name of the assembly from which the config file is to be derived.
+            System.Reflection.AssemblyName assemblyName = new System.Reflection.AssemblyName(assemblyFullName);
+            // Set before the cache and the search, so it is populated for a cached file too and
+            // even when the search throws.
+            _assemblyName = assemblyName.Name;
+
             // The cache is static and shared across readers, so every access is done under a lock
-            // on it.
+            // on it. Caller-given paths replace the whole search, so they do not read it.
             lock (BaseFileReader.s_cachedAssemblies)
             {
-                if (BaseFileReader.s_cachedAssemblies.ContainsKey(assemblyFullName))
+                if ((searchPaths == null || searchPaths.Length == 0) && BaseFileReader.s_cachedAssemblies.ContainsKey(assemblyFullName))
                 {
                     cache = BaseFileReader.s_cachedAssemblies[assemblyFullName];
                     // A cached name is only reused if the file still exists; otherwise the full
@@ -128,11 +134,6 @@ namespace Aldetix.CodeLibrary.Utils.ConfigReaders
                     }
                 }
             }
-
-            //1. Determine the name of the assembly from which the config file is to be derived.
-            System.Reflection.AssemblyName assemblyName = new System.Reflection.AssemblyName(assemblyFullName);
-            // Set before the search so it is populated even when the search throws.
-            _assemblyName = assemblyName.Name;
 
             //2. Determine the expected path information to the dll file.
             string assemDir = null;
