@@ -185,14 +185,30 @@ namespace Aldetix.CodeLibrary.Utils.Tests
         }
 
         [Fact]
-        public void FileLoggerSink_RotatesBySize_KeepingNumToRetainFiles()
+        public void FileLoggerSink_BareFileName_WritesHeaderAndFirstLine()
+        {
+            string log = "Aldetix.Tests.bare.log";
+            File.Delete(log);
+            Logger.Logger logger = new Logger.Logger();
+            logger.RegisterSink(new FileLoggerSink(logger, null, new LoggerLevelMgr(), log));
+
+            logger.Log(StandardLoggerLevel.ERROR, "first");
+
+            string[] lines = File.ReadAllLines(log);
+            File.Delete(log);
+            Assert.StartsWith("FILE LOG: " + log + "; ", lines[0]);
+            Assert.Equal("first", lines[2]);
+        }
+
+        /// <summary>Logs "line 1" to "line 4" to a file rotated at every write.</summary>
+        private static string LogToSizeRotatedFile(int numToRetain)
         {
             string dir = ConfigReaderTests.TempDir();
             string config = ConfigReaderTests.WriteConfig(Path.Combine(dir, "size.config"),
                 "<add key=\"Aldetix.CodeLibrary.Utils.Logger.FileLoggerSink.LogRotation.Enabled\" value=\"true\" />" +
                 "<add key=\"Aldetix.CodeLibrary.Utils.Logger.FileLoggerSink.LogRotation.RotationType\" value=\"SIZE_BASED\" />" +
                 "<add key=\"Aldetix.CodeLibrary.Utils.Logger.FileLoggerSink.LogRotation.MaxSize\" value=\"1\" />" +
-                "<add key=\"Aldetix.CodeLibrary.Utils.Logger.FileLoggerSink.LogRotation.NumToRetain\" value=\"2\" />");
+                "<add key=\"Aldetix.CodeLibrary.Utils.Logger.FileLoggerSink.LogRotation.NumToRetain\" value=\"" + numToRetain + "\" />");
             string log = Path.Combine(dir, "size.log");
             Logger.Logger logger = new Logger.Logger();
             logger.RegisterSink(new FileLoggerSink(logger, new FileConfigProvider(config), new LoggerLevelMgr(), log));
@@ -201,12 +217,22 @@ namespace Aldetix.CodeLibrary.Utils.Tests
             {
                 logger.Log(StandardLoggerLevel.ERROR, "line ", i);
             }
+            return log;
+        }
+
+        [Fact]
+        public void FileLoggerSink_RotatesBySize_KeepingNumToRetainFiles()
+        {
+            string log = LogToSizeRotatedFile(2);
+            string dir = Path.GetDirectoryName(log);
 
             Assert.Equal(new[] { "size.log", "size.log.001", "size.log.002" },
                 Directory.GetFiles(dir, "size.log*").Select(Path.GetFileName).OrderBy(n => n));
             Assert.EndsWith("line 4", File.ReadAllText(log).Trim());
             Assert.EndsWith("line 3", File.ReadAllText(log + ".001").Trim());
             Assert.EndsWith("line 2", File.ReadAllText(log + ".002").Trim());
+
+            Assert.EndsWith("line 4", File.ReadAllText(LogToSizeRotatedFile(0)).Trim());
         }
 
         [Fact]
@@ -231,6 +257,53 @@ namespace Aldetix.CodeLibrary.Utils.Tests
             Assert.Empty(sink.RetrieveLogLines(before + 1, before + 3));
             logger.Log(StandardLoggerLevel.ERROR, "third");
             Assert.Equal("third", Body(sink.RetrieveLogLines(before + 3, before + 4)[before + 3]));
+        }
+
+        [Fact]
+        public void MemoryLoggerSink_PastItsLimit_DropsTheOldestLines()
+        {
+            Logger.Logger logger = new Logger.Logger();
+            MemoryLoggerSink sink = new MemoryLoggerSink(logger, null, new LoggerLevelMgr(), "memory");
+            logger.RegisterSink(sink);
+
+            for (int i = 0; i < 1003; i++)
+            {
+                logger.Log(StandardLoggerLevel.ERROR, "line ", i);
+            }
+
+            int cur = sink.CurLine;
+            Assert.Equal(Enumerable.Range(cur - 1000, 1001), sink.RetrieveLogLines(0, cur + 1).Keys.OrderBy(k => k));
+        }
+
+        /// <summary>A logger that keeps a weak reference to each thread context it makes.</summary>
+        private class TrackingLogger : Logger.Logger
+        {
+            public readonly System.Collections.Generic.List<WeakReference> Contexts = new System.Collections.Generic.List<WeakReference>();
+
+            public override ThreadContext CreateThreadContext
+            {
+                get
+                {
+                    ThreadContext context = new ThreadContext();
+                    Contexts.Add(new WeakReference(context));
+                    return context;
+                }
+            }
+        }
+
+        [Fact]
+        public void Logger_LetsGoOfTheContextsOfEndedThreads()
+        {
+            TrackingLogger logger = new TrackingLogger();
+            System.Threading.Thread thread = new System.Threading.Thread(() => logger.Log(StandardLoggerLevel.ERROR, "from a short-lived thread"));
+            thread.Start();
+            thread.Join();
+
+            logger.Log(StandardLoggerLevel.ERROR, "from this thread");
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+
+            Assert.False(logger.Contexts[0].IsAlive);
         }
 
         [Fact]

@@ -15,7 +15,10 @@ namespace Aldetix.CodeLibrary.Utils.Tests
         {
             public int InitMillis;
             public int LoopMillis;
+            public int HangMillis;
+            public volatile bool Hung;
             public bool OneLoop;
+            public Exception InitFailure;
             public Exception Failure;
             public object Parameter;
 
@@ -25,11 +28,15 @@ namespace Aldetix.CodeLibrary.Utils.Tests
             {
                 Parameter = parameter;
                 Thread.Sleep(InitMillis);
+                if (InitFailure != null) throw InitFailure;
             }
 
             protected override void threadRunOneLoop()
             {
                 Thread.Sleep(LoopMillis);
+                // A hung loop: interrupts do not end it.
+                Hung = HangMillis > 0;
+                for (Stopwatch hung = Stopwatch.StartNew(); hung.ElapsedMilliseconds < HangMillis; ) Threading.Global.SafeSleep(10);
                 if (Failure != null) throw Failure;
                 if (OneLoop) StopRequested = true;
             }
@@ -77,6 +84,42 @@ namespace Aldetix.CodeLibrary.Utils.Tests
         }
     
         [Fact]
+        public void Start_WaitsForInit_UpToTheStartTimeout()
+        {
+            TestThread thread = new TestThread("slow init") { InitMillis = 2800, OneLoop = true };
+
+            thread.Start(null);
+            WaitFor(() => thread.State == STOPPED);
+
+            Assert.Throws<Threading.Exceptions.ThreadTimeoutException>(() => thread.Start(new ThreadStartArgs { MaxStartTimeout = 1 }));
+        }
+
+        [Fact]
+        public void Start_WhenInitFails_ThrowsAndCallsTheHandlerOnce()
+        {
+            InvalidOperationException failure = new InvalidOperationException("no init");
+            int calls = 0;
+            TestThread thread = new TestThread("init fails") { InitFailure = failure };
+
+            Assert.Throws<Threading.Exceptions.ThreadException>(() => thread.Start(new ThreadStartArgs((t, c) => calls++)));
+
+            Assert.Same(failure, thread.LastException);
+            Assert.Equal(1, calls);
+            Assert.Equal(STOPPED, thread.State);
+        }
+
+        [Fact]
+        public void Stop_OnAHungThread_TimesOutAfterTheMinimumWait()
+        {
+            TestThread thread = new TestThread("hung") { HangMillis = 4000 };
+            thread.Start(null);
+            WaitFor(() => thread.Hung);
+
+            Assert.Throws<Threading.Exceptions.ThreadTimeoutException>(() => thread.Stop(0));
+            Assert.Null(thread.Thread);
+        }
+
+        [Fact]
         public void BaseThread_RunsUntilStopped_ThenCallsTheCompletionHandler()
         {
             TestThread thread = new TestThread("worker");
@@ -94,16 +137,18 @@ namespace Aldetix.CodeLibrary.Utils.Tests
         }
 
         [Fact]
-        public void BaseThread_StartWhileRunning_ThrowsAndTearsTheThreadDown()
+        public void BaseThread_StartWhileRunning_ThrowsAndLeavesTheThreadRunning()
         {
-            TestThread thread = new TestThread("twice") { LoopMillis = 300, OneLoop = true };
-            thread.Start(null);
+            int calls = 0;
+            TestThread thread = new TestThread("twice");
+            thread.Start(new ThreadStartArgs((t, c) => calls++));
 
             Assert.Throws<Threading.Exceptions.ThreadAlreadyStartedException>(() => thread.Start(null));
 
             Assert.IsType<Threading.Exceptions.ThreadAlreadyStartedException>(thread.LastException);
-            Assert.Null(thread.Thread);
-            Assert.Equal(STOPPED, thread.State);
+            Assert.Equal(STARTED, thread.State);
+            Assert.Equal(0, calls);
+            thread.Stop(1000);
         }
 
         [Fact]

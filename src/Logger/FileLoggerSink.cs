@@ -251,10 +251,11 @@ namespace Aldetix.CodeLibrary.Utils.Logger
                 i--;
             }
 
-            // If we are at the retain level, delete & count again
+            // If we are at the retain level, delete & count again. With nothing to retain no name
+            // was looked at, and only the files from ".001" up are deleted.
             if (i == retain)
             {
-                File.Delete(old);
+                if (old != null) File.Delete(old);
 
                 int num = retain + 1;
                 while (true)
@@ -308,8 +309,9 @@ namespace Aldetix.CodeLibrary.Utils.Logger
 
             if (firstTime)
             {
-                // The assertion covers the log's directory and is made on the first write only.
-                FileIOPermission fp = new FileIOPermission(FileIOPermissionAccess.AllAccess, _filePath);
+                // The assertion covers the log's directory, taken from the full path so that a bare
+                // or relative file name works too, and is made on the first write only.
+                FileIOPermission fp = new FileIOPermission(FileIOPermissionAccess.AllAccess, Path.GetDirectoryName(Path.GetFullPath(_fileName)));
                 fp.Assert();
             }
 

@@ -60,8 +60,8 @@ namespace Aldetix.CodeLibrary.Utils.Logger
         public class ThreadContextMap : Dictionary<Thread, ThreadContext> { }
 
         /// <summary>
-        /// Keyed by Thread and never pruned here; Reset only clears the frame, so an entry stays
-        /// for every thread that has logged.
+        /// Keyed by Thread; Reset only clears the frame, and the entries of threads that have
+        /// ended are dropped when another thread first logs.
         /// </summary>
         private ThreadContextMap _currentContexts = new ThreadContextMap();
         private List<ILoggerSink> _sinks = new List<ILoggerSink>();
@@ -93,6 +93,10 @@ namespace Aldetix.CodeLibrary.Utils.Logger
                     }
                     else
                     {
+                        foreach (Thread thread in new List<Thread>(_currentContexts.Keys))
+                        {
+                            if (!thread.IsAlive) _currentContexts.Remove(thread);
+                        }
                         tc = CreateThreadContext;
                         _currentContexts[Thread.CurrentThread] = tc;
                     }
@@ -105,10 +109,8 @@ namespace Aldetix.CodeLibrary.Utils.Logger
         {
             try
             {
-                // The list itself is not locked; Log and ShouldLog iterate the same instance, so
-                // registering during a log call makes that foreach throw, and the exception is
-                // swallowed there.
-                _sinks.Add(sink);
+                // Log and ShouldLog iterate a copy taken under the same lock.
+                lock (_sinks) _sinks.Add(sink);
             }
             catch (Exception)
             {
@@ -120,7 +122,7 @@ namespace Aldetix.CodeLibrary.Utils.Logger
         {
             try
             {
-                _sinks.Remove(sink);
+                lock (_sinks) _sinks.Remove(sink);
             }
             catch (Exception)
             {
@@ -135,9 +137,9 @@ namespace Aldetix.CodeLibrary.Utils.Logger
 
         public bool ShouldLog(LoggerLevel logLevel)
         {
-            // Copying the reference does not snapshot the list; a concurrent Register or Release
-            // still changes what is being enumerated.
-            List<ILoggerSink> sinks = _sinks;
+            // A copy, so a concurrent Register or Release does not change what is enumerated.
+            List<ILoggerSink> sinks;
+            lock (_sinks) sinks = new List<ILoggerSink>(_sinks);
             try
             {
                 foreach (ILoggerSink sink in sinks)
@@ -155,12 +157,13 @@ namespace Aldetix.CodeLibrary.Utils.Logger
         }
 
         /// <summary>
-        /// Callers never see exceptions from sinks; a failure in one sink also skips every sink
-        /// after it in the list.
+        /// Callers never see exceptions from sinks; a failure in one sink does not keep the message
+        /// from the sinks after it.
         /// </summary>
         public void Log(LoggerLevel logLevel, params object[] items)
         {
-            List<ILoggerSink> sinks = _sinks;
+            List<ILoggerSink> sinks;
+            lock (_sinks) sinks = new List<ILoggerSink>(_sinks);
             try
             {
                 logInternal(sinks, logLevel, items);
@@ -190,8 +193,15 @@ namespace Aldetix.CodeLibrary.Utils.Logger
             {
                 // Each sink filters on its own, so one message can reach some sinks and not
                 // others.
-                if (!sink.ShouldLog(this, logLevel)) continue;
-                sink.Log(this, logLevel, items);
+                try
+                {
+                    if (!sink.ShouldLog(this, logLevel)) continue;
+                    sink.Log(this, logLevel, items);
+                }
+                catch (Exception)
+                {
+                    // eat it
+                }
             }
         }
 
@@ -369,7 +379,7 @@ namespace Aldetix.CodeLibrary.Utils.Logger
         #region helpers
         /// <summary>
         /// Several names share one value (DEFAULT and ERROR are both 0), so ToString on 0 may
-        /// return either name, and the first letter in the log code depends on which.
+        /// return either name; BuildLogString writes "E" for it.
         /// </summary>
         public enum ERROR_LEVEL
         {
@@ -382,7 +392,8 @@ namespace Aldetix.CodeLibrary.Utils.Logger
         }
 
         /// <summary>
-        /// DEFAULT and HIGH are both 0, so the *_HIGH levels are equal to the bare levels in value.
+        /// DEFAULT and HIGH are both 0, so the *_HIGH levels are equal to the bare levels in value;
+        /// BuildLogString writes "H" for it.
         /// </summary>
         public enum VOLUME_LEVEL
         {
@@ -456,8 +467,10 @@ namespace Aldetix.CodeLibrary.Utils.Logger
             if (sll != null)
             {
                 // Code is the first letter of each enum name, for example WARNING and MEDIUM give
-                // "W M"; negative values give "F" and "I".
-                sLevelCode = sll.ErrorLevel.ToString().Substring(0, 1) + " " + sll.VolumeLevel.ToString().Substring(0, 1);
+                // "W M"; negative values give "F" and "I", and the shared 0 values "E" and "H".
+                string errorName = sll.ErrorLevel == ERROR_LEVEL.ERROR ? "ERROR" : sll.ErrorLevel.ToString();
+                string volumeName = sll.VolumeLevel == VOLUME_LEVEL.HIGH ? "HIGH" : sll.VolumeLevel.ToString();
+                sLevelCode = errorName.Substring(0, 1) + " " + volumeName.Substring(0, 1);
             }
             else
             {

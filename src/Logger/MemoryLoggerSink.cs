@@ -12,7 +12,7 @@ namespace Aldetix.CodeLibrary.Utils.Logger
     public class MemoryLoggerSink : BaseLoggerSink
     {
 		static int                  s_curline = 0;
-		static Dictionary<int,string> s_loggedlines = new Dictionary<int,string>();
+		static SortedDictionary<int,string> s_loggedlines = new SortedDictionary<int,string>();
         static object               s_loggedlines_mutex = new object();
         static int                  s_maxlines = 1000;
 
@@ -31,9 +31,10 @@ namespace Aldetix.CodeLibrary.Utils.Logger
 
         private void FireLogChanged()
         {
-            if (this.LogChanged != null)
+            EventHandler<EventArgs> logChanged = this.LogChanged;
+            if (logChanged != null)
             {
-                LogChanged(this, new EventArgs());
+                logChanged(this, new EventArgs());
             }
         }
 
@@ -96,9 +97,7 @@ namespace Aldetix.CodeLibrary.Utils.Logger
                 if (numremove > 0)
                 {
                     List<int> rem = new List<int>();
-                    // Relies on Dictionary key order matching insertion order, which holds only
-                    // while no removals have left gaps. That order decides which lines are
-                    // evicted.
+                    // Keys come in line order, so the oldest lines are evicted.
                     var e = s_loggedlines.Keys.GetEnumerator();
                     while (e.MoveNext() && numremove > 0)
                     {

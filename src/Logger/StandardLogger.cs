@@ -145,7 +145,7 @@ namespace Aldetix.CodeLibrary.Utils.Logger
                     string builtInFile = "FileLoggerSink";
 
                     // ===== BEGIN Built in sinks ======================
-                    if (className.Equals(builtInEvent))
+                    if (builtInEvent.Equals(className))
                     {
                         WindowsEventLoggerSink sink = null;
                         try
@@ -164,7 +164,7 @@ namespace Aldetix.CodeLibrary.Utils.Logger
                         continue;
                     }
 
-                    if (className.Equals(builtInFile))
+                    if (builtInFile.Equals(className))
                     {
                         FileLoggerSink sink = null;
                         try
@@ -190,7 +190,7 @@ namespace Aldetix.CodeLibrary.Utils.Logger
                     // MyAsm;x.log" gives type name "My.Sink, MyAsm" and constructor argument
                     // "x.log". With no ';', or ';' at position 0, all of Args is the type name and
                     // the argument is empty.
-                    if (className.Equals("UserDefinedLoggerSink"))
+                    if ("UserDefinedLoggerSink".Equals(className))
                     {
                         int pos = paramS.IndexOf(';');
                         if (pos < 1)
@@ -268,7 +268,7 @@ namespace Aldetix.CodeLibrary.Utils.Logger
                     {
                         // These last lookups ignore case, unlike Type.GetType above.
                         type = Assembly.GetExecutingAssembly().GetType(assemblyClassName, false, true);
-                        if (type == null)
+                        if (type == null && Assembly.GetEntryAssembly() != null)
                         {
                             type = Assembly.GetEntryAssembly().GetType(assemblyClassName, false, true);
                         }

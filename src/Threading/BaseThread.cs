@@ -35,6 +35,11 @@ namespace Aldetix.CodeLibrary.Utils.Threading
     /// Set by the worker once it has control, and polled by Start under _stateLock as a handshake.
     /// </summary>
     private bool _startSync;
+    /// <summary>
+    /// Set by the worker once threadInit has returned, so Start can tell a failed init from a
+    /// thread that started and already ended.
+    /// </summary>
+    private bool _initialized;
     private int _threadLoopSleep;
     #endregion
 
@@ -248,17 +253,12 @@ namespace Aldetix.CodeLibrary.Utils.Threading
     /// </summary>
     public virtual void Start(ThreadStartArgs args)
     {
-      // standardize our args
-      if (args != null)
-        _argsCopy = args.Clone() as ThreadStartArgs;
-      else
-        _argsCopy = new ThreadStartArgs();
-
       // synchronize and start thread
       string currentTask = "";
-      // Stays true until every step succeeds. The finally block then tears down the half-started
-      // thread and calls the user handler.
-      bool abort = true;
+      // Set once the state allows a start, and stays true until every step succeeds. The finally
+      // block then tears down the half-started thread and calls the user handler; a start refused
+      // for the state leaves the running thread and its args alone.
+      bool abort = false;
       try
       {
         currentTask = "check_sanity";
@@ -276,6 +276,14 @@ namespace Aldetix.CodeLibrary.Utils.Threading
             throw new Exceptions.ThreadNotStoppedException(this, currentTask, "Thread is currently STOPPING; cannot start");
 
           default:
+            abort = true;
+
+            // standardize our args
+            if (args != null)
+              _argsCopy = args.Clone() as ThreadStartArgs;
+            else
+              _argsCopy = new ThreadStartArgs();
+
             // STOPPED with a live Thread object means a previous run was never cleared. Starting
             // again would orphan that thread.
             if (_thread != null)
@@ -289,6 +297,7 @@ namespace Aldetix.CodeLibrary.Utils.Threading
 
             // sync up
             _startSync = false;
+            _initialized = false;
             // Clear before the thread exists, or a stop requested in an earlier run would end the
             // new loop at once.
             StopRequested = false;
@@ -336,9 +345,9 @@ namespace Aldetix.CodeLibrary.Utils.Threading
 
             // wait for initialization to finish
             currentTask = "wait_thread_start_completed";
-            // The result is clamped to at least 60000 ms, because MAX is also used as a lower
-            // bound. For example, args of 30000 give max(max(30000, 60000), 2500) = 60000.
-            DateTime maxWaitTimeToStart = DateTime.Now.AddMilliseconds(Math.Max(Math.Max(_argsCopy.MaxStartTimeout, Global.MAX_THREAD_START_TIMEOUT), Global.MIN_THREAD_START_TIMEOUT));
+            // The args' timeout is kept between MIN and MAX. For example, args of 30000 give
+            // max(min(30000, 60000), 2500) = 30000.
+            DateTime maxWaitTimeToStart = DateTime.Now.AddMilliseconds(Math.Max(Math.Min(_argsCopy.MaxStartTimeout, Global.MAX_THREAD_START_TIMEOUT), Global.MIN_THREAD_START_TIMEOUT));
 
             Global.SafeSleep(1);
             threadState = this.State;
@@ -353,6 +362,13 @@ namespace Aldetix.CodeLibrary.Utils.Threading
               Global.SafeSleep(10);
               threadState = this.State;
             };
+
+            // A worker whose threadInit threw went from STARTING straight to STOPPED.
+            lock (_stateLock)
+            {
+              if (!_initialized)
+                throw new Exceptions.ThreadException(this, currentTask, "Thread failed to initialize");
+            }
 
             log(StandardLoggerLevel.INFO_LOW, "Thread ", ThreadDisplayName, " started successfully");
 
@@ -443,9 +459,9 @@ namespace Aldetix.CodeLibrary.Utils.Threading
             catch { }
 
             currentTask = "wait_thread_stop";
-            // Uses the start-timeout constants, so any maxStopTimeout, even 0 from Kill, waits at
-            // least 60000 ms.
-            DateTime maxWaitTimeToStop = DateTime.Now.AddMilliseconds(Math.Max(Math.Max(maxStopTimeout, Global.MAX_THREAD_START_TIMEOUT), Global.MIN_THREAD_START_TIMEOUT));
+            // Kept between the start-timeout constants, so any maxStopTimeout, even 0 from Kill,
+            // waits at least 2500 ms and at most 60000 ms.
+            DateTime maxWaitTimeToStop = DateTime.Now.AddMilliseconds(Math.Max(Math.Min(maxStopTimeout, Global.MAX_THREAD_START_TIMEOUT), Global.MIN_THREAD_START_TIMEOUT));
 
             Global.SafeSleep(1);
             threadState = this.State;
@@ -635,6 +651,10 @@ namespace Aldetix.CodeLibrary.Utils.Threading
         this.log(StandardLoggerLevel.TRACE_LOW, "Thread ", ThreadDisplayName, " initialized OK");
 
         // signal that the thread is ready to be used
+        lock (_stateLock)
+        {
+          _initialized = true;
+        }
         State = Global.THREAD_STATE.STARTED;
 
         // loop until we're told to stop

@@ -165,8 +165,12 @@ namespace Aldetix.CodeLibrary.Utils.Threading
                 finally
                 {
                     // The decrement sits in finally so that every path lowers the count. StopAll's
-                    // wait loop ends only when this count reaches zero.
-                    _mts.NumThreads--;
+                    // wait loop ends only when this count reaches zero. Its read and write are one
+                    // step under the results lock, so two threads completing at once both count.
+                    lock (_mts.ThreadResultsLock)
+                    {
+                        _mts.NumThreads--;
+                    }
                 }
             }
             private void autoStart()
@@ -394,7 +398,10 @@ namespace Aldetix.CodeLibrary.Utils.Threading
                         // The count is raised before the stopping thread is constructed, because
                         // construction starts it. Its completion may lower the count at once, and
                         // counting afterwards could let the wait loop end early.
-                        mts.NumThreads++;
+                        lock (mts.ThreadResultsLock)
+                        {
+                            mts.NumThreads++;
+                        }
                         bNumThreadsIncreased = true;
                         StoppingThread st = new StoppingThread(mts, managedThread);
                     }
@@ -405,7 +412,10 @@ namespace Aldetix.CodeLibrary.Utils.Threading
                     // check leaves the count unchanged.
                     if (bNumThreadsIncreased)
                     {
-                        mts.NumThreads--;
+                        lock (mts.ThreadResultsLock)
+                        {
+                            mts.NumThreads--;
+                        }
                     }
                     if (_logger != null)
                     {

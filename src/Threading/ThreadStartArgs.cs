@@ -104,8 +104,8 @@ namespace Aldetix.CodeLibrary.Utils.Threading
 
         private ThreadCompleteHandler _handler;
         private object _context;
-        private int _maxStackSize = Global.DEFAULT_THREAD_START_TIMEOUT;
-        private int _maxStartTimeout;
+        private int _maxStackSize;
+        private int _maxStartTimeout = Global.DEFAULT_THREAD_START_TIMEOUT;
         private object _parameter;
 
         #endregion
