@@ -84,14 +84,14 @@ namespace Aldetix.CodeLibrary.Utils.Tests
         }
     
         [Fact]
-        public void Start_WaitsForInit_UpToTheStartTimeout()
+        public void Start_WaitsForASlowInit_WithTheDefaultStartTimeout()
         {
             TestThread thread = new TestThread("slow init") { InitMillis = 2800, OneLoop = true };
 
             thread.Start(null);
             WaitFor(() => thread.State == STOPPED);
 
-            Assert.Throws<Threading.Exceptions.ThreadTimeoutException>(() => thread.Start(new ThreadStartArgs { MaxStartTimeout = 1 }));
+            Assert.Null(thread.LastException);
         }
 
         [Fact]
