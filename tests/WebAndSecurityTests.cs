@@ -108,7 +108,7 @@ namespace Aldetix.CodeLibrary.Utils.Tests
             Assert.NotEqual("top secret", decrypted);
             Assert.Equal("", crypto.Decrypt("", "pw"));
 
-            // A file that fails to decrypt leaves neither file open.
+            // A file that fails to decrypt is no longer held open.
             string dir = ConfigReaderTests.TempDir();
             string plain = Path.Combine(dir, "plain.txt"), sealedFile = Path.Combine(dir, "sealed.bin");
             File.WriteAllText(plain, "top secret");
