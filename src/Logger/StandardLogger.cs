@@ -22,21 +22,21 @@ namespace Aldetix.CodeLibrary.Utils.Logger
 
             string configKey = string.Format("{0}.Logging.Sink.Count", configPrefix);
             int count = 0;
-            // Set together with errOr when reading the count fails, so the fallback branch runs
-            // instead of the configured sinks.
-            bool throwOr = false;
-            string errOr = null;
+            // Set together with countError when reading the count fails, so the fallback branch
+            // runs instead of the configured sinks.
+            bool countFailed = false;
+            string countError = null;
             try
             {
                 count = _configReaderProvider.GetConfigReader.AppSettingInt(configKey);
             }
             catch (Exception exc)
             {
-                throwOr = true;
-                errOr = exc.ToString();
+                countFailed = true;
+                countError = exc.ToString();
             }
 
-            if (throwOr)
+            if (countFailed)
             {
                 // Emergency fallback to simple "C:\{configPrefix}.log"
 
@@ -53,29 +53,29 @@ namespace Aldetix.CodeLibrary.Utils.Logger
                 RegisterSink(sink);
 
                 // Logging the fallback reason must not stop construction; any failure here is
-                // caught and only stored in errOr.
+                // caught and only stored in countError.
                 try
                 {
-                    // errOr is always set when throwOr is, so this branch is the one that runs;
-                    // the else branch reports a null reader or the reader's context.
-                    if (errOr != null)
+                    // countError is always set when countFailed is, so this branch is the one that
+                    // runs; the else branch reports a null reader or the reader's context.
+                    if (countError != null)
                     {
                         sink.Log(
                             this, StandardLoggerLevel.FATAL,
                             "Failed retrieving count of sinks: ",
-                            errOr);
+                            countError);
                     }
                     else
                     {
-                        string errOrOr22 = null;
+                        string readerError = null;
                         BaseReader br = null;
                         try { br = _configReaderProvider.GetConfigReader; }
-                        catch (Exception pe1) { errOrOr22 = pe1.ToString(); }
+                        catch (Exception readerExc) { readerError = readerExc.ToString(); }
                         if (br == null)
                         {
                             sink.Log(
                                 this, StandardLoggerLevel.FATAL,
-                                "NULL Config Reader: ", errOrOr22);
+                                "NULL Config Reader: ", readerError);
                         }
                         else
                         {
@@ -87,7 +87,7 @@ namespace Aldetix.CodeLibrary.Utils.Logger
                 }
                 catch (Exception exc)
                 {
-                    errOr = exc.ToString();
+                    countError = exc.ToString();
                 }
             }
             else 
@@ -184,8 +184,8 @@ namespace Aldetix.CodeLibrary.Utils.Logger
                     }
                     // ===== END Built in sinks ======================
 
-                    string assemblyClassName = null; // assembly name
-                    string typeName = null;
+                    string assemblyClassName = null; // type name, optionally assembly-qualified
+                    string ctorArg = null;
                     // For "UserDefinedLoggerSink", Args holds "type;ctorArg", so "My.Sink,
                     // MyAsm;x.log" gives type name "My.Sink, MyAsm" and constructor argument
                     // "x.log". With no ';', or ';' at position 0, all of Args is the type name and
@@ -195,20 +195,20 @@ namespace Aldetix.CodeLibrary.Utils.Logger
                         int pos = paramS.IndexOf(';');
                         if (pos < 1)
                         {
-                            assemblyClassName = paramS;  // required; assembly name
-                            typeName = "";
+                            assemblyClassName = paramS;  // required; type name
+                            ctorArg = "";
                         }
                         else
                         {
                             assemblyClassName = paramS.Substring(0, pos);
-                            typeName = paramS.Substring(pos + 1);
-                            if (typeName == null)
+                            ctorArg = paramS.Substring(pos + 1);
+                            if (ctorArg == null)
                             {
-                                typeName = "";
+                                ctorArg = "";
                             }
                             else
                             {
-                                typeName = typeName.Trim();
+                                ctorArg = ctorArg.Trim();
                             }
                         }
                     }
@@ -217,7 +217,7 @@ namespace Aldetix.CodeLibrary.Utils.Logger
                         // For any other class value, Class is the type name and all of Args is
                         // passed to the constructor.
                         assemblyClassName = className; 
-                        typeName = paramS;
+                        ctorArg = paramS;
                     }
 
                     // ===== BEGIN User Defined sinks ======================
@@ -325,9 +325,9 @@ namespace Aldetix.CodeLibrary.Utils.Logger
                     object obj = null;
                     try
                     {
-                        // The string passed is typeName, which is the part after ';' for
+                        // The string passed is ctorArg, which is the part after ';' for
                         // UserDefinedLoggerSink, or the whole Args value otherwise.
-                        obj = ctor.Invoke(new object[] {this, configReaderProvider, mgr, typeName});
+                        obj = ctor.Invoke(new object[] {this, configReaderProvider, mgr, ctorArg});
                     }
                     catch (Exception exc)
                     {
@@ -368,14 +368,14 @@ namespace Aldetix.CodeLibrary.Utils.Logger
             // The assembly's simple name becomes the config prefix, for example "MyApp" gives
             // "MyApp.Logging.Sink.Count".
             string assemblyName = assembly.GetName().Name;
-            StandardLoggerLevelMgr defaultLevel = new StandardLoggerLevelMgr(assemblyName, configReaderProvider);
-            return (new StandardLogger(assemblyName, defaultLevel, configReaderProvider));
+            StandardLoggerLevelMgr levelMgr = new StandardLoggerLevelMgr(assemblyName, configReaderProvider);
+            return (new StandardLogger(assemblyName, levelMgr, configReaderProvider));
         }
 
         public static StandardLogger MakeStandardLogger(string assemblyName, IConfigReaderProvider configReaderProvider)
         {
-            StandardLoggerLevelMgr defaultLevel = new StandardLoggerLevelMgr(assemblyName, configReaderProvider);
-            return (new StandardLogger(assemblyName, defaultLevel, configReaderProvider));
+            StandardLoggerLevelMgr levelMgr = new StandardLoggerLevelMgr(assemblyName, configReaderProvider);
+            return (new StandardLogger(assemblyName, levelMgr, configReaderProvider));
         }
 
     }
