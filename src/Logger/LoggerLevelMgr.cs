@@ -55,21 +55,21 @@ namespace Aldetix.CodeLibrary.Utils.Logger
             LoggerLevel loggerLevel)
         {
             // Level types other than StandardLoggerLevel are never logged.
-            StandardLoggerLevel threshold = loggerLevel as StandardLoggerLevel;
-            if (threshold == null)
+            StandardLoggerLevel level = loggerLevel as StandardLoggerLevel;
+            if (level == null)
             {
                 return false;
             }
 
-            if (!_volumes.ContainsKey(threshold.ErrorLevel))
+            if (!_volumes.ContainsKey(level.ErrorLevel))
             {
                 return false;
             }
 
-            LogLevel logLevel = (LogLevel)_volumes[threshold.ErrorLevel];
+            LogLevel logLevel = _volumes[level.ErrorLevel];
 
             StandardLoggerLevel.VOLUME_LEVEL volumeLevel = logLevel.VolumeLevel;
-            return volumeLevel >= threshold.VolumeLevel;
+            return volumeLevel >= level.VolumeLevel;
         }
 
         /// <summary>
@@ -80,16 +80,16 @@ namespace Aldetix.CodeLibrary.Utils.Logger
             Logger logger,
             LoggerLevel loggerLevel)
         {
-            StandardLoggerLevel threshold = loggerLevel as StandardLoggerLevel;
-            if (threshold == null)
+            StandardLoggerLevel level = loggerLevel as StandardLoggerLevel;
+            if (level == null)
             {
                 return;
             }
 
-            if (_volumes.ContainsKey(threshold.ErrorLevel))
+            if (_volumes.ContainsKey(level.ErrorLevel))
             {
-                LogLevel logLevel = (LogLevel)_volumes[threshold.ErrorLevel];
-                logLevel.SetManualOverride(threshold.VolumeLevel);
+                LogLevel logLevel = _volumes[level.ErrorLevel];
+                logLevel.SetManualOverride(level.VolumeLevel);
             }
         }
 
@@ -101,15 +101,15 @@ namespace Aldetix.CodeLibrary.Utils.Logger
             Logger logger,
             LoggerLevel loggerLevel)
         {
-            StandardLoggerLevel threshold = loggerLevel as StandardLoggerLevel;
-            if (threshold == null)
+            StandardLoggerLevel level = loggerLevel as StandardLoggerLevel;
+            if (level == null)
             {
                 return;
             }
 
-            if (_volumes.ContainsKey(threshold.ErrorLevel))
+            if (_volumes.ContainsKey(level.ErrorLevel))
             {
-                LogLevel logLevel = (LogLevel)_volumes[threshold.ErrorLevel];
+                LogLevel logLevel = _volumes[level.ErrorLevel];
                 logLevel.ClearManualOverride();
             }
         }
