@@ -377,12 +377,12 @@ namespace Aldetix.CodeLibrary.Utils.ConfigReaders
                 String keyToUse = key;
                 // Text before the first ';' names the key to look up in the target file; when it
                 // is missing, or when ';' is the first character, the original key is used.
-                int eqIndex = val.IndexOf(';');
-                if (eqIndex > 0)
+                int semicolonIndex = val.IndexOf(';');
+                if (semicolonIndex > 0)
                 {
-                    keyToUse = VarSubstitution(val.Substring(0, eqIndex));
+                    keyToUse = VarSubstitution(val.Substring(0, semicolonIndex));
                     // Eat off
-                    val = val.Substring(eqIndex + 1);
+                    val = val.Substring(semicolonIndex + 1);
                 }
 
                 String strVal = VarSubstitution(val);
@@ -508,7 +508,7 @@ namespace Aldetix.CodeLibrary.Utils.ConfigReaders
                 if (nodeName.Equals("add"))
                 {
                     addElementCount++;
-                    String key = Global.SafeStr(XmlHelpers.SafeString(node.Attributes["key"] as XmlNode));
+                    String key = Global.SafeStr(XmlHelpers.SafeString(node.Attributes["key"]));
                     // An empty key is rejected the same way as a missing one; the error index
                     // counts only the 'add' elements.
                     if (String.IsNullOrEmpty(key))
@@ -516,7 +516,7 @@ namespace Aldetix.CodeLibrary.Utils.ConfigReaders
                         throw new ConfigReaderException(nodeName + ": Invalid 'add' element (missing 'key' attribute) at index " + addElementCount.ToString() + " for assembly " + _assemblyName + " within " + _configFile);
                     }
 
-                    String strVal = Global.SafeStr(XmlHelpers.SafeString(node.Attributes["value"] as XmlNode));
+                    String strVal = Global.SafeStr(XmlHelpers.SafeString(node.Attributes["value"]));
                     if (strVal == null)
                     {
                         throw new ConfigReaderException(nodeName + ": Invalid 'add' element (missing 'value' attribute) at index " + addElementCount.ToString() + " for assembly " + _assemblyName + " within " + _configFile);
@@ -614,7 +614,6 @@ namespace Aldetix.CodeLibrary.Utils.ConfigReaders
                     if (s_cachedConfigFiles.ContainsKey(_configFile))
                     {
                         CachedConfigFile ccf = s_cachedConfigFiles[_configFile];
-                        DateTime dt = ccf.LastRead;
 
                         bool readFile = false;
 

@@ -195,7 +195,7 @@ namespace Aldetix.CodeLibrary.Utils.ConfigReaders
 
                 //Registry folder will be the prime candidate.
                 //--------------------------------------------
-                string regsitryPath = "";
+                string registryPath = "";
                 String currentStep = "";
                 // Any registry failure is only recorded in the trace; the search continues with
                 // the remaining candidates.
@@ -292,8 +292,8 @@ namespace Aldetix.CodeLibrary.Utils.ConfigReaders
                                     object regVal = folderLocation.GetValue(valueName, null, RegistryValueOptions.None);
                                     if (regVal != null) 
                                     { 
-                                        regsitryPath = regVal.ToString();
-                                        _contextInfo = @"Found " + valueName + " in '" + regsitryPath + "';" + _contextInfo; 
+                                        registryPath = regVal.ToString();
+                                        _contextInfo = @"Found " + valueName + " in '" + registryPath + "';" + _contextInfo; 
                                         // The first value found wins; the less specific names are
                                         // not read.
                                         break;
@@ -315,9 +315,9 @@ namespace Aldetix.CodeLibrary.Utils.ConfigReaders
 
                 // Only a non-empty registry value becomes a candidate, and it is searched ahead of
                 // every other folder.
-                if (regsitryPath != null && !regsitryPath.Equals(string.Empty))
+                if (registryPath != null && !registryPath.Equals(string.Empty))
                 {
-                    searchPathList.Add(regsitryPath);
+                    searchPathList.Add(registryPath);
                 }
 
                 //Compute the office path
