@@ -69,7 +69,7 @@ namespace Aldetix.CodeLibrary.Utils
 
             return (Encrypt(clearData,
                      secureKey.GetBytes(Algorithm.KeySize / 8),
-                     secureKey.GetBytes(Algorithm.BlockSize / 8))); ;
+                     secureKey.GetBytes(Algorithm.BlockSize / 8)));
         }
 
         public void Encrypt(string fileIn, string fileOut, string Password)
@@ -145,7 +145,7 @@ namespace Aldetix.CodeLibrary.Utils
 
             return (Decrypt(cipherData,
                      secureKey.GetBytes(Algorithm.KeySize / 8),
-                     secureKey.GetBytes(Algorithm.BlockSize / 8))); ;
+                     secureKey.GetBytes(Algorithm.BlockSize / 8)));
         }
 
         public void Decrypt(string fileIn, string fileOut, string Password)

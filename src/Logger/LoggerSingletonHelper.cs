@@ -102,7 +102,7 @@ namespace Aldetix.CodeLibrary.Utils.Logger
         public virtual Aldetix.CodeLibrary.Utils.ConfigReaders.IConfigReaderProvider GetConfigReaderProvider()
         {
             // Lock for status check and setting it up
-            lock ((_lock))
+            lock (_lock)
             {
                 // The provider is chosen once per instance, under the lock, and then kept for
                 // good.
