@@ -394,11 +394,11 @@ namespace Aldetix.CodeLibrary.Utils.Logger
 
                     break;
                 }
-                catch (IOException i)
+                catch (IOException ex)
                 {
                     // Up to 5 retries, each after a random wait of 0 to 126 ms; other IO errors
                     // propagate at once.
-                    if (reIgnore.IsMatch(i.Message) && tcnt < 5)
+                    if (reIgnore.IsMatch(ex.Message) && tcnt < 5)
                     {
                         Threading.Global.SafeSleep(sleeper.Next(127));
                         tcnt++;

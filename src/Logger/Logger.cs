@@ -32,7 +32,7 @@ namespace Aldetix.CodeLibrary.Utils.Logger
     {
         public class ThreadContext
         {
-            #region Cosntructor
+            #region Constructor
             public ThreadContext()
             {
             }
@@ -215,16 +215,16 @@ namespace Aldetix.CodeLibrary.Utils.Logger
             {
                 StringBuilder sb = new StringBuilder();
                 // Frame 0 is GetStackTrace itself, so the walk starts at 1, the caller.
-                StackTrace sf = new StackTrace();
+                StackTrace st = new StackTrace();
                 int i = 1;
-                StackFrame curStackFrame = sf.GetFrame(i);
+                StackFrame curStackFrame = st.GetFrame(i);
                 MethodBase mb = curStackFrame.GetMethod();
                 Module m = mb.Module;
                 Assembly a = m.Assembly;
 
                 // Lists only the leading run of frames inside this assembly; it stops at the first
                 // outside frame or the end of the stack.
-                while ((a == Assembly.GetExecutingAssembly()) && (i < sf.FrameCount))
+                while ((a == Assembly.GetExecutingAssembly()) && (i < st.FrameCount))
                 {
                     StringBuilder lineStr = new StringBuilder(a.GetName().Name + "." + mb.Name + "(");
                     ParameterInfo[] pis = mb.GetParameters();
@@ -243,9 +243,9 @@ namespace Aldetix.CodeLibrary.Utils.Logger
                     ++i;
                     // At the last frame the frame variables keep their old values, and the loop
                     // exits because i has reached FrameCount.
-                    if (i < sf.FrameCount)
+                    if (i < st.FrameCount)
                     {
-                        curStackFrame = sf.GetFrame(i);
+                        curStackFrame = st.GetFrame(i);
                         mb = curStackFrame.GetMethod();
                         m = mb.Module;
                         a = m.Assembly;
@@ -269,20 +269,20 @@ namespace Aldetix.CodeLibrary.Utils.Logger
             {
                 try
                 {
-                    StackTrace sf = new StackTrace();
+                    StackTrace st = new StackTrace();
                     int i = 1;
-                    StackFrame curStackFrame = sf.GetFrame(i);
+                    StackFrame curStackFrame = st.GetFrame(i);
                     MethodBase mb = curStackFrame.GetMethod();
                     Module m = mb.Module;
                     Assembly a = m.Assembly;
                     // Skips the logger's own frames; for example, with frames 1–3 in this assembly
                     // and frame 4 in the caller's, frame 4 is returned.
-                    while ((a == Assembly.GetExecutingAssembly()) && (i < sf.FrameCount))
+                    while ((a == Assembly.GetExecutingAssembly()) && (i < st.FrameCount))
                     {
                         ++i;
-                        if (i < sf.FrameCount)
+                        if (i < st.FrameCount)
                         {
-                            curStackFrame = sf.GetFrame(i);
+                            curStackFrame = st.GetFrame(i);
                             mb = curStackFrame.GetMethod();
                             m = mb.Module;
                             a = m.Assembly;
@@ -290,7 +290,7 @@ namespace Aldetix.CodeLibrary.Utils.Logger
                     }
                     // Every frame belonged to this assembly, so there is no outside caller to
                     // report.
-                    if (i >= sf.FrameCount) return null;
+                    if (i >= st.FrameCount) return null;
                     return curStackFrame;
                 }
                 catch { return null; }
