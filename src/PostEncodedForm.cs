@@ -355,8 +355,7 @@ namespace Aldetix.CodeLibrary.Utils
                             }
                             else
                             {
-                                ushort us = b;
-                                sb.Append(String.Format("\\x{0:x2}", us));
+                                sb.Append(String.Format("\\x{0:x2}", b));
                             }
                         }
                         LH.trace("Writing: ", sb.ToString());

@@ -381,8 +381,7 @@ namespace Aldetix.CodeLibrary.Utils.Threading
         public virtual ICollection<IThread> StopAll(int maxTimeout)
         {
             ICollection<IThread> badThreads = new List<IThread>();
-            object mt = new object();
-            ManagedThreadState mts = new ManagedThreadState(_logger, badThreads, mt, maxTimeout);
+            ManagedThreadState mts = new ManagedThreadState(_logger, badThreads, new object(), maxTimeout);
             // The stops work on a snapshot, so the manager's lock is not held while threads are
             // stopped. Threads added meanwhile are not stopped.
             IThread[] managedThreads = this.CopyManagedThreads();
