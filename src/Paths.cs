@@ -5,10 +5,10 @@ using System.Text;
 
 namespace Aldetix.CodeLibrary.Utils
 {
-    /// <summary>PathUtils is a collection of methdods pertaining to working with paths, file systems, etc</summary>
+    /// <summary>Paths is a collection of methods pertaining to working with paths, file systems, etc</summary>
     public class Paths
     {
-        /// <summary>You may not 'new' a PathUtils, as the methods are all 'static'</summary>
+        /// <summary>You may not 'new' a Paths, as the methods are all 'static'</summary>
         protected Paths() {}
 
         /// <summary>Assert the parent directory has read permissions</summary>
